@@ -134,7 +134,7 @@ namespace IxdeVio
                 {
                     // rel is taken from the long-path form f2 because GetFiles returns paths with
                     // the same prefix as the folder it was given.
-                    string rel = f.Length > f2.Length ? f.Substring(f2.Length).TrimStart('\\') : Path.GetFileName(f);
+                    string rel = f.Length > f2.Length ? f.Substring(f2.Length).TrimStart('\\', '/') : Path.GetFileName(f);
                     string to = Path.Combine(toN, rel);
                     try
                     {
