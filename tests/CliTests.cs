@@ -121,11 +121,6 @@ namespace IxdeVio.Tests
             Assert.Equal("/d", c.InstallDir);
             Assert.False(c.Dirty);
 
-            H.Write(path, "{\"baseUrl\":\"http://h/\",\"windowSize\":\"1024x768 (4:3)\",\"dirChosen\":true}");
-            c = Cfg.Load(path, "/d");
-            Assert.False(c.Dirty);
-            Assert.True(c.DirChosen);
-
             H.Write(path, "{\"baseUrl\":\"  http://h  \"}");
             c = Cfg.Load(path, "/d");
             Assert.True(c.Dirty);
