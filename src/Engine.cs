@@ -73,7 +73,7 @@ namespace IxdeVio
             {
                 string local = Local(f.Path);
                 string bad = !File.Exists(Lp(local)) ? "missing"
-                           : !string.Equals(Md5(local), f.Md5, StringComparison.OrdinalIgnoreCase) ? "md5" : null;
+                           : !SameMd5(Md5(local), f.Md5) ? "md5" : null;
                 if (bad == null) v.Ok++;
                 else
                 {
@@ -113,8 +113,8 @@ namespace IxdeVio
                 string km;
                 bool current = fi.Exists && fi.Length == f.Size
                     && (mode == "install"
-                        || (mode == "update" && kept.TryGetValue(f.Path, out km) && string.Equals(km, f.Md5, StringComparison.OrdinalIgnoreCase))
-                        || (mode == "repair" && string.Equals(Md5(local), f.Md5, StringComparison.OrdinalIgnoreCase)));
+                        || (mode == "update" && kept.TryGetValue(f.Path, out km) && SameMd5(km, f.Md5))
+                        || (mode == "repair" && SameMd5(Md5(local), f.Md5)));
                 kept.Remove(f.Path);
                 if (current)
                 {
@@ -175,7 +175,7 @@ namespace IxdeVio
                         File.Delete(Lp(got));
                     }
                     if (new FileInfo(Lp(part)).Length != f.Size) throw new InvalidDataException("size");
-                    if (!string.Equals(Md5(part), f.Md5, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("md5");
+                    if (!SameMd5(Md5(part), f.Md5)) throw new InvalidDataException("md5");
                 }
                 catch (Exception)
                 {
@@ -267,6 +267,11 @@ namespace IxdeVio
             using (MD5 md5 = MD5.Create())
             using (FileStream s = File.OpenRead(Lp(path)))
                 return BitConverter.ToString(md5.ComputeHash(s)).Replace("-", "").ToLowerInvariant();
+        }
+
+        static bool SameMd5(string a, string b)
+        {
+            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
 
         static Manifest ParseManifest(string json)
