@@ -101,9 +101,10 @@ namespace IxdeVio
             Directory.CreateDirectory(Lp(cfg.InstallDir));
 
             // 旧 manifest 里的 md5; 循环里划掉新 manifest 还有的, 剩下的就是该删的
+            string keptPath = Lp(Local(Kept));
             var kept = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            if (File.Exists(Lp(Local(Kept))))
-                foreach (ManifestFile f in ParseManifest(File.ReadAllText(Lp(Local(Kept)), Encoding.UTF8)).Files)
+            if (File.Exists(keptPath))
+                foreach (ManifestFile f in ParseManifest(File.ReadAllText(keptPath, Encoding.UTF8)).Files)
                     kept[f.Path] = f.Md5;
 
             foreach (ManifestFile f in m.Files)
@@ -138,8 +139,9 @@ namespace IxdeVio
             {
                 try
                 {
-                    if (!File.Exists(Lp(Local(p)))) continue;
-                    File.Delete(Lp(Local(p)));
+                    string gone = Lp(Local(p));
+                    if (!File.Exists(gone)) continue;
+                    File.Delete(gone);
                     r.Deleted.Add(p);
                     log.Say("deleted " + p);
                 }
@@ -148,7 +150,7 @@ namespace IxdeVio
 
             r.Verify = Verify(m);
             // 有失败的文件就不记这份 manifest, 下次照旧比对
-            if (r.Errors.Count == 0) File.WriteAllText(Lp(Local(Kept)), json, new UTF8Encoding(false));
+            if (r.Errors.Count == 0) File.WriteAllText(keptPath, json, new UTF8Encoding(false));
             r.Seconds = watch.Elapsed.TotalSeconds;
             log.Say("== " + mode + " done: " + r.Downloaded + " downloaded, " + r.UpToDate + " uptodate, "
                 + r.Deleted.Count + " deleted, " + r.Errors.Count + " errors, " + r.Wire + " bytes");
@@ -158,7 +160,7 @@ namespace IxdeVio
         // 下到 .partial, (gz 解包,) 核对大小和 md5, 再挪到位
         void Fetch(ManifestFile f, string local, SyncResult r)
         {
-            string part = Path.Combine(Local(".partial"), f.Path.Replace('/', Path.DirectorySeparatorChar));
+            string part = Local(".partial/" + f.Path);
             string got = f.Gz ? part + ".gz" : part;
             string url = cfg.BaseUrl + "files/"
                 + string.Join("/", Array.ConvertAll(f.Path.Split('/'), Uri.EscapeDataString)) + (f.Gz ? ".gz" : "");
