@@ -123,13 +123,13 @@ namespace IxdeVio
                 // The full template is written only when the file is missing, so an existing file
                 // keeps its other settings and only the four keys below change.
                 if (!File.Exists(ini)) File.WriteAllText(ini, IniTemplate, Encoding.ASCII);
-                WritePrivateProfileStringA("video", "fullScreen", "0", ini);      // 见上, 必须 0
-                WritePrivateProfileStringA("video", "scrWidth", s[1], ini);
-                WritePrivateProfileStringA("video", "scrHeight", s[2], ini);
+                bool ok = WritePrivateProfileStringA("video", "fullScreen", "0", ini);      // 见上, 必须 0
+                ok &= WritePrivateProfileStringA("video", "scrWidth", s[1], ini);
+                ok &= WritePrivateProfileStringA("video", "scrHeight", s[2], ini);
                 // pixel1024 follows the width: 1 at 1000 and above (1024, 1280 …) and 0 for 800.
-                WritePrivateProfileStringA("video", "pixel1024",
+                ok &= WritePrivateProfileStringA("video", "pixel1024",
                     int.Parse(s[1], CultureInfo.InvariantCulture) >= 1000 ? "1" : "0", ini);
-                return null;
+                return ok ? null : "system.ini 写入失败: " + ini;
             }
             catch (Exception e) { return e.Message; }
         }
