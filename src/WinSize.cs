@@ -54,9 +54,8 @@ namespace IxdeVio
         // 默认取候选列表里的第二项, 只有一项时取第一项.
         public static string[] Default(List<string[]> shown)
         {
-            // Precondition: shown must not be empty. On a work area smaller than 800x640
-            // ForDesktop returns nothing and this throws.
-            return shown[shown.Count > 1 ? 1 : 0];
+            // On a work area smaller than 800x640 ForDesktop returns nothing: the factory default then.
+            return shown.Count == 0 ? All[0] : shown[shown.Count > 1 ? 1 : 0];
         }
 
         // 记忆里存的那条在本机桌面是否还属于候选列表; 不在 (或没存过) 则返回 null.

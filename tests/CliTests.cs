@@ -56,6 +56,8 @@ namespace IxdeVio.Tests
             Assert.Equal(false, r.Json["baseUrlHealed"]);
             Assert.Equal(false, r.Json["jsonRewritten"]);
             Assert.Equal(before, File.ReadAllText(cfg));
+            // a 1024x600 screen offers no size: the factory default
+            Assert.Equal(WinSize.All[0], WinSize.Default(WinSize.ForDesktop(new Size(1024, 600))));
         }
 
         [Fact]
