@@ -68,7 +68,7 @@ namespace IxdeVio
             if (cmd == "sizes")                  // 只列,不连网
             {
                 Size desk = WinSize.WorkArea();
-                var mine = new List<object>();
+                var sizes = new List<object>();
                 foreach (string[] s in WinSize.All)
                 {
                     var d = new Dictionary<string, object>();
@@ -79,7 +79,7 @@ namespace IxdeVio
                     // ForDesktop is rebuilt for every entry, and Contains compares the array
                     // references taken from All.
                     d["fits"] = WinSize.ForDesktop(desk).Contains(s);
-                    mine.Add(d);
+                    sizes.Add(d);
                 }
                 var rep = new Dictionary<string, object>();
                 rep["desktop"] = desk.Width + "x" + desk.Height;
@@ -90,7 +90,7 @@ namespace IxdeVio
                         { "scrWidth",   WinSize.ReadIni(cfg.InstallDir, "scrWidth") },
                         { "scrHeight",  WinSize.ReadIni(cfg.InstallDir, "scrHeight") },
                         { "pixel1024",  WinSize.ReadIni(cfg.InstallDir, "pixel1024") } };
-                rep["sizes"] = mine;
+                rep["sizes"] = sizes;
                 Console.WriteLine(JsonMini.Write(rep));
                 return 0;
             }
@@ -105,25 +105,25 @@ namespace IxdeVio
                 // setsize only accepts sizes that fit this desktop by label or prefix; a WxH
                 // string can still fall back to the full table inside Find.
                 List<string[]> shown = WinSize.ForDesktop(WinSize.WorkArea());
-                string[] s2 = WinSize.Find(shown, setSizeArg);
-                if (s2 == null)
+                string[] size = WinSize.Find(shown, setSizeArg);
+                if (size == null)
                 {
                     Console.Error.WriteLine("unknown size: " + setSizeArg);
                     return 2;
                 }
-                string we = WinSize.Apply(cfg.InstallDir, s2);
-                if (we != null)
+                string err = WinSize.Apply(cfg.InstallDir, size);
+                if (err != null)
                 {
-                    Console.Error.WriteLine("ERROR: " + we);
+                    Console.Error.WriteLine("ERROR: " + err);
                     return 3;
                 }
                 // The label is saved only after the ini write succeeded, so launcher.json never
                 // records a size that failed to apply.
-                cfg.WindowSize = s2[0];             // 记下来,下次自动套用
+                cfg.WindowSize = size[0];           // 记下来,下次自动套用
                 cfg.Save(cfgPath);
                 var r = new Dictionary<string, object>();
                 r["ok"] = 1d;
-                r["label"] = s2[0];
+                r["label"] = size[0];
                 r["ini"] = Path.Combine(Path.Combine(cfg.InstallDir, "user"), "system.ini");
                 r["fullScreen"] = WinSize.ReadIni(cfg.InstallDir, "fullScreen");
                 r["scrWidth"] = WinSize.ReadIni(cfg.InstallDir, "scrWidth");
@@ -241,14 +241,14 @@ namespace IxdeVio
                 return 2;
             }
 
-            SyncResult r2 = null;
+            SyncResult sync = null;
             VerifyResult vr = null;
             int code = 0;
             try
             {
-                if (cmd == "install")  r2 = eng.Install(true);
-                else if (cmd == "update")   r2 = eng.Install(false);
-                else if (cmd == "repair")   r2 = eng.Repair();
+                if (cmd == "install")  sync = eng.Install(true);
+                else if (cmd == "update")   sync = eng.Install(false);
+                else if (cmd == "repair")   sync = eng.Repair();
                 else if (cmd == "verify")
                 {
                     Manifest m = eng.LoadManifest();
@@ -286,24 +286,24 @@ namespace IxdeVio
                 return 2;
             }
 
-            if (r2 != null)
+            if (sync != null)
             {
-                Console.WriteLine("== " + r2.Mode + " done: downloaded " + r2.Downloaded
-                    + ", extracted " + r2.Extracted + ", uptodate " + r2.UpToDate
-                    + ", deleted " + r2.Deleted.Count + ", errors " + r2.Errors.Count
-                    + ", wire " + r2.Wire + " bytes (" + r2.Resumed + " resumed)");
-                if (r2.Verify != null)
+                Console.WriteLine("== " + sync.Mode + " done: downloaded " + sync.Downloaded
+                    + ", extracted " + sync.Extracted + ", uptodate " + sync.UpToDate
+                    + ", deleted " + sync.Deleted.Count + ", errors " + sync.Errors.Count
+                    + ", wire " + sync.Wire + " bytes (" + sync.Resumed + " resumed)");
+                if (sync.Verify != null)
                 {
-                    Console.WriteLine("== verify: " + r2.Verify.Ok + " ok, " + r2.Verify.Bad + " bad");
-                    foreach (string p in r2.Verify.Problems) Console.WriteLine("  BAD " + p);
+                    Console.WriteLine("== verify: " + sync.Verify.Ok + " ok, " + sync.Verify.Bad + " bad");
+                    foreach (string p in sync.Verify.Problems) Console.WriteLine("  BAD " + p);
                 }
                 // install, update and repair count as success only when a verify ran, found
                 // nothing bad and the sync logged no errors; a missing Verify gives exit code 1.
-                code = r2.Verify != null && r2.Verify.Bad == 0 && r2.Errors.Count == 0 ? 0 : 1;
+                code = sync.Verify != null && sync.Verify.Bad == 0 && sync.Errors.Count == 0 ? 0 : 1;
             }
             if (reportArg != null)
             {
-                if (r2 != null) WriteReport(reportArg, Report(cfg, r2));
+                if (sync != null) WriteReport(reportArg, Report(cfg, sync));
                 else if (vr != null) WriteReport(reportArg, VerifyReport(cfg, vr));
             }
             return code;
