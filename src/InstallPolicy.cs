@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Windows.Forms;
 
 namespace IxdeVio
 {
@@ -129,12 +128,12 @@ namespace IxdeVio
                 if (SameDir(fromN, toN))
                     return;
                 Directory.CreateDirectory(Engine.Lp(toN));
-                string f2 = Engine.Lp(fromN);
-                foreach (string f in Directory.GetFiles(f2, "*", SearchOption.AllDirectories))
+                string fromLp = Engine.Lp(fromN);
+                foreach (string f in Directory.GetFiles(fromLp, "*", SearchOption.AllDirectories))
                 {
-                    // rel is taken from the long-path form f2 because GetFiles returns paths with
+                    // rel is taken from the long-path form fromLp because GetFiles returns paths with
                     // the same prefix as the folder it was given.
-                    string rel = f.Length > f2.Length ? f.Substring(f2.Length).TrimStart('\\', '/') : Path.GetFileName(f);
+                    string rel = f.Length > fromLp.Length ? f.Substring(fromLp.Length).TrimStart('\\', '/') : Path.GetFileName(f);
                     string to = Path.Combine(toN, rel);
                     try
                     {
@@ -165,13 +164,13 @@ namespace IxdeVio
                     catch (Exception ex) { skipped++; err = rel + ": " + ex.Message; }
                 }
                 // 清空的子目录 & 根(尽力而为; 非空就留着)
-                List<string> dirs = new List<string>(Directory.GetDirectories(f2, "*", SearchOption.AllDirectories));
+                List<string> dirs = new List<string>(Directory.GetDirectories(fromLp, "*", SearchOption.AllDirectories));
                 // Deepest folders are removed first, so each parent is already empty when its turn
                 // comes; a non-recursive Delete leaves any folder that still has files.
                 dirs.Sort(delegate(string x, string y) { return y.Length.CompareTo(x.Length); });   // 最深的先删
                 foreach (string d in dirs)
                     try { Directory.Delete(Engine.Lp(d), false); } catch (Exception) { }
-                try { Directory.Delete(f2, false); } catch (Exception) { }
+                try { Directory.Delete(fromLp, false); } catch (Exception) { }
             }
             catch (Exception ex) { err = ex.Message; }
         }
