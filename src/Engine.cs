@@ -111,10 +111,10 @@ namespace IxdeVio
             {
                 string local = Local(f.Path);
                 var fi = new FileInfo(Lp(local));
-                string km;
+                string keptMd5;
                 bool current = fi.Exists && fi.Length == f.Size
                     && (mode == "install"
-                        || (mode == "update" && kept.TryGetValue(f.Path, out km) && SameMd5(km, f.Md5))
+                        || (mode == "update" && kept.TryGetValue(f.Path, out keptMd5) && SameMd5(keptMd5, f.Md5))
                         || (mode == "repair" && SameMd5(Md5(local), f.Md5)));
                 kept.Remove(f.Path);
                 if (current)
@@ -210,13 +210,13 @@ namespace IxdeVio
             using (Stream s = resp.GetResponseStream())
             {
                 // 206 = 接着写; 200 = 服务器从头给, 从头写
-                bool more = resp.StatusCode == HttpStatusCode.PartialContent;
-                if (more)
+                bool append = resp.StatusCode == HttpStatusCode.PartialContent;
+                if (append)
                 {
                     r.Resumed += have;
                     log.Say("resume " + url + " at " + have);
                 }
-                using (var o = new FileStream(Lp(dest), more ? FileMode.Append : FileMode.Create))
+                using (var o = new FileStream(Lp(dest), append ? FileMode.Append : FileMode.Create))
                 {
                     byte[] buf = new byte[65536];
                     int n;
