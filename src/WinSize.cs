@@ -59,7 +59,7 @@ namespace IxdeVio
         }
 
         // 记忆里存的那条在本机桌面是否还属于候选列表; 不在 (或没存过) 则返回 null.
-       public static string[] SanitizeSaved(string label, List<string[]> shown)
+        public static string[] SanitizeSaved(string label, List<string[]> shown)
         {
             // An empty or null label means nothing was saved, and that is different from a saved
             // label that no longer fits.
@@ -89,8 +89,7 @@ namespace IxdeVio
             try { return Screen.PrimaryScreen.WorkingArea.Size; }
             catch (Exception)
             {
-                // If the screen cannot be queried, 1024x768 still offers 800x600 and 1024x768 (768
-                // >= 728).
+                // If the screen cannot be queried, 1024x768 offers 800x600 only (768 + 40 > 768).
                 return new Size(1024, 768);   // 拿不到就按保守值
             }
         }
